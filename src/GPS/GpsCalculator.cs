@@ -34,7 +34,7 @@ namespace Zentevo.Tools.GPS
 
         public static int ToInt32(Format format, string coordinate)
         {
-            decimal dcoordinate = Convert.ToDecimal(coordinate, s_internalDecimalProvider);
+            decimal dcoordinate = System.Convert.ToDecimal(coordinate, s_internalDecimalProvider);
             // The int cast truncates toward zero, so "4.851239" gives 485123 and "-1.000009" gives
             // -100000. Digits past the fifth decimal are lost.
             return (int)(dcoordinate * ((decimal)100000));

@@ -51,15 +51,15 @@ namespace Zentevo.Tools.GPS
                     _place.name = tokens[0];
                     // Coordinates here are plain integers in the same hundred-thousandths units,
                     // not decimal degrees. Text that is not an integer throws.
-                    _place.latitude = Convert.ToInt32(tokens[1]);
-                    _place.longitude = Convert.ToInt32(tokens[2]);
+                    _place.latitude = System.Convert.ToInt32(tokens[1]);
+                    _place.longitude = System.Convert.ToInt32(tokens[2]);
                 }
                 else if (tokens.Length == 2)
                 {
                     _place = new Place();
                     _place.name = string.Empty;
-                    _place.latitude = Convert.ToInt32(tokens[0]);
-                    _place.longitude = Convert.ToInt32(tokens[1]);
+                    _place.latitude = System.Convert.ToInt32(tokens[0]);
+                    _place.longitude = System.Convert.ToInt32(tokens[1]);
                 }
                 else
                     throw new Exception("Invalid intermediate file");
