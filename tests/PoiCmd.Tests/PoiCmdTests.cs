@@ -196,6 +196,21 @@ namespace Zentevo.PoiCmd.Tests
         }
 
         [Fact]
+        public void Cx_to_ov2_keeps_a_non_ascii_name_and_the_records_after_it()
+        {
+            using (BinaryWriter w = new BinaryWriter(File.Create(InDir("z.ov2"))))
+            {
+                Simple(w, 4737690, 854170, "Zürich");
+                Simple(w, 4885661, 229450, "Eiffel Tower");
+            }
+            RunOk("/nologo", "cx", "z.ov2", "y.ov2");
+            Assert.Equal(string.Join(Environment.NewLine,
+                "SIMPLE; 4737690; 854170; Zürich",
+                "SIMPLE; 4885661; 229450; Eiffel Tower", ""),
+                RunOk("/nologo", "dump", "y.ov2"));
+        }
+
+        [Fact]
         public void Kmns_sets_the_kml_namespace()
         {
             string output = RunOk("/nologo", "/kmns:" + Kml21, "cx", WriteOv2("a.ov2"), "b.kml");
