@@ -165,7 +165,7 @@ namespace Zentevo.Tools.Google
                 new Symbol("GreenCar",  192,  32, 32, 32, "root://icons/palette-4.png"),
                 new Symbol("RedCar",    224, 224, 32, 32, "root://icons/palette-4.png"),
                 new Symbol("YellowCar", 224, 160, 32, 32, "root://icons/palette-4.png"),
-                new Symbol("Flagg",     160, 128, 32, 32, "root://icons/palette-4.png"),
+                new Symbol("Flag",      160, 128, 32, 32, "root://icons/palette-4.png"),
                 new Symbol("Info",       96,  96, 32, 32, "root://icons/palette-3.png"),
                 new Symbol("Pin",       224,   0, 32, 32, "root://icons/palette-3.png"),
             };

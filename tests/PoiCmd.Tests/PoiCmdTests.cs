@@ -211,6 +211,24 @@ namespace Zentevo.PoiCmd.Tests
         }
 
         [Fact]
+        public void Cx_sym_names_a_palette_icon_or_else_an_href()
+        {
+            WriteOv2("a.ov2");
+            RunOk("/nologo", "cx", "a.ov2", "flag.kml", "/sym:Flag");
+            string flag = File.ReadAllText(InDir("flag.kml"));
+            Assert.Contains("<href>root://icons/palette-4.png</href>", flag);
+            Assert.Contains("<x>160</x>", flag);
+            Assert.Contains("<y>128</y>", flag);
+            Assert.Contains("<w>32</w>", flag);
+            Assert.Contains("<h>32</h>", flag);
+
+            RunOk("/nologo", "cx", "a.ov2", "url.kml", "/sym:http://example.com/i.png");
+            string url = File.ReadAllText(InDir("url.kml"));
+            Assert.Contains("<href>http://example.com/i.png</href>", url);
+            Assert.DoesNotContain("<x>", url);
+        }
+
+        [Fact]
         public void Kmns_sets_the_kml_namespace()
         {
             string output = RunOk("/nologo", "/kmns:" + Kml21, "cx", WriteOv2("a.ov2"), "b.kml");
