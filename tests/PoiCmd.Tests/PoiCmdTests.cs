@@ -235,6 +235,7 @@ namespace Zentevo.PoiCmd.Tests
             Assert.Contains("Using namespace: " + Kml21, output);
             Assert.Contains("<kml xmlns=\"" + Kml21 + "\">", File.ReadAllText(InDir("b.kml")));
             Assert.Contains("Name:      Eiffel Tower", RunOk("/nologo", "/kmns:" + Kml21, "gs", "b.kml"));
+            Assert.Contains("Gate; 5251627; 1337770", RunOk("/nologo", "/kmns:" + Kml21, "dump", WriteKml("c.kml", Kml21)));
 
             // the default namespace finds no Placemark in it
             Assert.Equal(99, Run(out output, "/nologo", "gs", "b.kml"));

@@ -232,7 +232,7 @@ namespace Zentevo.PoiCmd
                 }
                 else if (t == "kml")
                 {
-                    Zentevo.Tools.Google.Placemark p = new Zentevo.Tools.Google.Placemark(poifile);
+                    Zentevo.Tools.Google.Placemark p = new Zentevo.Tools.Google.Placemark(poifile, s_kmNamespace);
                     p.Dump(new Zentevo.Tools.Google.Placemark.DumpMethod(Console.WriteLine));
                 }
                 else if (t == "kmz")
@@ -300,7 +300,7 @@ namespace Zentevo.PoiCmd
                 }
                 else if (t == "kml")
                 {
-                    // Unlike dump, this reader is given the namespace, so a /kmns: value set
+                    // As in dump, this reader is given the namespace, so a /kmns: value set
                     // earlier on the command line takes effect here.
                     Zentevo.Tools.Google.Placemark pois = new Zentevo.Tools.Google.Placemark(poifile, s_kmNamespace);
                     if (m == "first")
