@@ -117,9 +117,12 @@ namespace Zentevo.Tools.Google
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(kml.NameTable);
             nsmgr.AddNamespace("ge", this._ns);
 
-            // Expects a container such as a Folder as the root's first child and takes its first
-            // Placemark. If there is none, _read_place throws.
-            XmlNode placemark = kml.DocumentElement.FirstChild.SelectSingleNode("ge:Placemark", nsmgr);
+            // The root's first child is the first place when it is a Placemark itself, as Dump
+            // decides; otherwise it is a container such as a Folder and its first Placemark is
+            // taken. If there is none, _read_place throws.
+            XmlNode placemark = kml.DocumentElement.FirstChild;
+            if (placemark.Name != "Placemark")
+                placemark = placemark.SelectSingleNode("ge:Placemark", nsmgr);
 
             return _read_place(placemark, nsmgr);
         }
@@ -242,8 +245,23 @@ namespace Zentevo.Tools.Google
             node_point.AppendChild(node_coordinates);
         }
 
+        /// <summary>
+        /// Writes the kml file with the one place directly under the root, as GetSinglePlace reads it
+        /// </summary>
+        /// <param name="poi">Place</param>
         public void WriteSinglePlace(Place poi)
         {
+            XmlDocument kml = new XmlDocument();
+
+            // <kml>
+            XmlNode node_kml = kml.CreateNode(XmlNodeType.Element, "kml", this._ns);
+            kml.AppendChild(node_kml);
+
+            // <Placemark> without <Style>
+            _write_place(kml, node_kml, this._ns, string.Empty, poi);
+
+            // Save built file
+            kml.Save(this._kmlFileName);
         }
 
         /// <summary>

@@ -172,6 +172,23 @@ namespace Zentevo.PoiCmd.Tests
         }
 
         [Fact]
+        public void Ss_writes_a_kml_that_gs_and_dump_read_back()
+        {
+            RunOk("/nologo", "ss", "p.kml", "/lat:5251627", "/lon:1337770", "/n:Brandenburger Tor");
+            Assert.Contains("<coordinates>13.3777,52.51627,0</coordinates>", File.ReadAllText(InDir("p.kml")));
+            string place = string.Join(Environment.NewLine,
+                "Name:      Brandenburger Tor", "Latitude:  5251627", "Longitude: 1337770");
+            Assert.Contains(place, RunOk("/nologo", "gs", "p.kml"));
+            Assert.Contains(place, RunOk("/nologo", "gs", "p.kml", "/m:single"));
+            Assert.Equal("Brandenburger Tor; 5251627; 1337770" + Environment.NewLine, RunOk("/nologo", "dump", "p.kml"));
+
+            string output;
+            Assert.Equal(11, Run(out output, "/nologo", "ss", "p.kml", "/n:x"));
+            RunOk("/nologo", "ss", "p.kml", "/lat:-100", "/lon:200", "/n:Other", "/o");
+            Assert.Equal("Other; -100; 200" + Environment.NewLine, RunOk("/nologo", "dump", "p.kml"));
+        }
+
+        [Fact]
         public void Cx_converts_ov2_to_kml_to_itn_to_ov2()
         {
             WriteOv2("a.ov2");

@@ -381,12 +381,12 @@ namespace Zentevo.PoiCmd
                 if (!o && File.Exists(poifile))
                     return (Return(paramList, ReturnValue.FileAlreadyExists, poifile));
 
+                Place poi = new Place();
+                poi.name = n;
+                poi.latitude = lat;
+                poi.longitude = lon;
                 if (t == "ov2")
                 {
-                    Place poi = new Place();
-                    poi.name = n;
-                    poi.latitude = lat;
-                    poi.longitude = lon;
                     // WriteSinglePlace opens with FileMode.Create, so with /o an existing file is
                     // replaced by one holding only this entry.
                     Poi pois = new Poi(poifile);
@@ -394,9 +394,10 @@ namespace Zentevo.PoiCmd
                 }
                 else
                 {
-                    // kml and kmz print a notice, write nothing and still end with OK.
+                    // kml is written like ov2; kmz prints a notice, writes nothing and still ends
+                    // with OK.
                     if (t == "kml")
-                        Console.WriteLine("KML not implemented.");
+                        new Zentevo.Tools.Google.Placemark(poifile, s_kmNamespace).WriteSinglePlace(poi);
                     else if (t == "kmz")
                         Console.WriteLine("KMZ is not supported at the moment.");
                     else
