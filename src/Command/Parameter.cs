@@ -21,7 +21,7 @@ namespace Zentevo.Tools.Command
         public static bool StartsWith(String param, String s, ref String paramValue)
         {
             bool t = param.StartsWith(s);
-            if (t) paramValue = param.Replace(s, String.Empty);
+            if (t) paramValue = param.Substring(s.Length);
             return t;
         }
 
@@ -57,7 +57,7 @@ namespace Zentevo.Tools.Command
                 String str = s_args[i];
                 // The first switch starting with '/' ends the values: every later argument goes to
                 // commandParams, even ones without '/'.
-                if (str[0] == '/') isvalue = false;
+                if (str.StartsWith("/")) isvalue = false;
                 if (isvalue) l.Add(str);
                 else lp.Add(str);
             }

@@ -11,7 +11,7 @@ namespace Zentevo.Tools.GPS
     ///
     /// The name may be omitted. Lines starting with '#' are comments.
     /// </summary>
-    class Intermediate
+    class Intermediate : IDisposable
     {
         private Place _place;
         public Place Place
@@ -77,6 +77,14 @@ namespace Zentevo.Tools.GPS
         public void Close()
         {
             this.reader.Close();
+        }
+
+        /// <summary>
+        /// Closes reader, so that a using statement closes it on an exception too
+        /// </summary>
+        public void Dispose()
+        {
+            Close();
         }
     }
 }

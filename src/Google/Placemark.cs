@@ -370,7 +370,7 @@ namespace Zentevo.Tools.Google
             node_folder.AppendChild(node_open);
 
             // Reads intermediate file
-            Intermediate intermediate = new Intermediate(intFileName);
+            using Intermediate intermediate = new Intermediate(intFileName);
             // Places are appended in intermediate file order. A failing line throws before Save,
             // so no output file is written.
             while (intermediate.ReadPlace())

@@ -83,10 +83,10 @@ namespace Zentevo.Tools.TTN
 
         private Place GetPlace(Itinerary.Flag searchFlag)
         {
-            FileStream fs = new FileStream(this._itnFileName,
-                                           FileMode.Open,
-                                           FileAccess.Read,
-                                           FileShare.Read);
+            using FileStream fs = new FileStream(this._itnFileName,
+                                                 FileMode.Open,
+                                                 FileAccess.Read,
+                                                 FileShare.Read);
             StreamReader reader = new StreamReader(fs, Encoding.Default);
 
             Place place;
@@ -129,10 +129,10 @@ namespace Zentevo.Tools.TTN
         /// <param name="dumpMethod">DumpMethod (delegate)</param>
         public void Dump(DumpMethod dumpMethod)
         {
-            FileStream fs = new FileStream(this._itnFileName,
-                                           FileMode.Open,
-                                           FileAccess.Read,
-                                           FileShare.Read);
+            using FileStream fs = new FileStream(this._itnFileName,
+                                                 FileMode.Open,
+                                                 FileAccess.Read,
+                                                 FileShare.Read);
             StreamReader reader = new StreamReader(fs, Encoding.Default);
 
             Place place;
@@ -150,15 +150,15 @@ namespace Zentevo.Tools.TTN
 
         public static void DumpIntermediateFile(string srcFileName, string intFileName)
         {
-            FileStream fs = new FileStream(srcFileName,
-                                           FileMode.Open,
-                                           FileAccess.Read,
-                                           FileShare.Read);
+            using FileStream fs = new FileStream(srcFileName,
+                                                 FileMode.Open,
+                                                 FileAccess.Read,
+                                                 FileShare.Read);
             StreamReader reader = new StreamReader(fs, Encoding.Default);
 
             Place place;
             Itinerary.Flag flag;
-            StreamWriter writer = new StreamWriter(intFileName, false, Encoding.Default);
+            using StreamWriter writer = new StreamWriter(intFileName, false, Encoding.Default);
 
             writer.WriteLine("# Intermediate poi file created by " + typeof(Itinerary).ToString() + " - www.poitools.example");
             writer.WriteLine(string.Empty);
@@ -197,15 +197,15 @@ namespace Zentevo.Tools.TTN
 
         public static void FromIntermediateFile(string intFileName, string dstFileName)
         {
-            Intermediate intermediate = new Intermediate(intFileName);
+            using Intermediate intermediate = new Intermediate(intFileName);
 
             // FileMode.CreateNew throws if the destination already exists, so an existing file is
             // never overwritten.
-            FileStream fs = new FileStream(dstFileName,
-                                           FileMode.CreateNew,
-                                           FileAccess.Write,
-                                           FileShare.Read);
-            StreamWriter writer = new StreamWriter(fs);
+            using FileStream fs = new FileStream(dstFileName,
+                                                 FileMode.CreateNew,
+                                                 FileAccess.Write,
+                                                 FileShare.Read);
+            StreamWriter writer = new StreamWriter(fs, Encoding.Default);
 
             // All places are buffered first because the flag of each entry depends on whether it
             // is the last one.

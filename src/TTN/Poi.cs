@@ -121,7 +121,7 @@ namespace Zentevo.Tools.TTN
         /// </summary>
         public Place GetSinglePlace()
         {
-            FileStream binaryFile = new FileStream(_ov2FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using FileStream binaryFile = new FileStream(_ov2FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             BinaryReader reader = new BinaryReader(binaryFile);
             Place poi;
             byte recordType = reader.ReadByte();
@@ -136,7 +136,7 @@ namespace Zentevo.Tools.TTN
 
         public Place GetFirstPlace()
         {
-            FileStream binaryFile = new FileStream(_ov2FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using FileStream binaryFile = new FileStream(_ov2FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             BinaryReader reader = new BinaryReader(binaryFile);
             Place poi = new Place();
             while (reader.BaseStream.Position < reader.BaseStream.Length)
@@ -196,7 +196,7 @@ namespace Zentevo.Tools.TTN
 
         public void Dump(DumpMethod dumpMethod)
         {
-            FileStream binaryFile = new FileStream(_ov2FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using FileStream binaryFile = new FileStream(_ov2FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             BinaryReader reader = new BinaryReader(binaryFile);
             while (reader.BaseStream.Position < reader.BaseStream.Length)
             {
@@ -236,12 +236,12 @@ namespace Zentevo.Tools.TTN
 
         public static void DumpIntermediateFile(string srcFileName, string intFileName)
         {
-            FileStream binaryFile = new FileStream(srcFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using FileStream binaryFile = new FileStream(srcFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             BinaryReader reader = new BinaryReader(binaryFile);
             Place poi;
             // Encoding.Default is the system ANSI code page, so the intermediate file is valid
             // only on a machine with the same setting.
-            StreamWriter writer = new StreamWriter(intFileName, false,
+            using StreamWriter writer = new StreamWriter(intFileName, false,
                 Encoding.Default);
             // The header line begins with "#" and is followed by one line per entry in the form
             // name, tab, latitude, tab, longitude.
@@ -282,11 +282,11 @@ namespace Zentevo.Tools.TTN
 
         public static void FromIntermediateFile(string intFileName, string dstFileName)
         {
-            Intermediate inter = new Intermediate(intFileName);
+            using Intermediate inter = new Intermediate(intFileName);
 
             // CreateNew throws if the destination already exists, which is why the convert command
             // deletes it first.
-            FileStream binaryFile = new FileStream(dstFileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+            using FileStream binaryFile = new FileStream(dstFileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
             BinaryWriter writer = new BinaryWriter(binaryFile);
 
             // Every entry is written back as a Simple record, so ids from extended records reach

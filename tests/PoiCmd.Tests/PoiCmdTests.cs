@@ -210,6 +210,17 @@ namespace Zentevo.PoiCmd.Tests
                 "SIMPLE; 4567890; 1234567; NAME=Harbour;ID=X42", ""),
                 RunOk("/nologo", "dump", "d.ov2"));
             Assert.False(File.Exists(InDir("c.itn.temp")));
+
+            // /o keeps the destination when a type is unsupported, and reads a source before replacing it
+            string output;
+            File.WriteAllText(InDir("notes.txt"), "keep");
+            Run(out output, "/nologo", "cx", "a.ov2", "notes.txt", "/o");
+            Assert.Equal("keep", File.ReadAllText(InDir("notes.txt")));
+            Run(out output, "/nologo", "cx", "notes.txt", "b.kml", "/o");
+            Assert.Contains("Invalid command parameter value: /src:txt", output);
+            RunOk("/nologo", "cx", "b.kml", "b.kml", "/o", "/sym:Flag");
+            Assert.Contains("<x>160</x>", File.ReadAllText(InDir("b.kml")));
+            Assert.Contains("Gate; 5251627; 1337770", RunOk("/nologo", "dump", "b.kml"));
         }
 
         [Fact]

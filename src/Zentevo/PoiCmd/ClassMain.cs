@@ -167,10 +167,10 @@ namespace Zentevo.PoiCmd
         /// Used when a command receives the wrong number of positional values; the count printed is
         /// the number actually received.
         /// </summary>
-        static int ReturnInvalidCommandValuesCount(string[] commandValues)
+        static int ReturnInvalidCommandValuesCount(ParameterList paramList, string[] commandValues)
         {
             Console.WriteLine(string.Format("Invalid number of command values: {0}", commandValues.Length));
-            return (int)ReturnValue.InvalidNumberCommandValues;
+            return Return(paramList, ReturnValue.InvalidNumberCommandValues);
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace Zentevo.PoiCmd
         static int DumpPlaces(ParameterList paramList, string[] commandValues, string[] commandParams)
         {
             if (commandValues.Length != 1)
-                return (ReturnInvalidCommandValuesCount(commandValues));
+                return (ReturnInvalidCommandValuesCount(paramList, commandValues));
 
             try
             {
@@ -271,7 +271,7 @@ namespace Zentevo.PoiCmd
         static int GetSinglePoi(ParameterList paramList, string[] commandValues, string[] commandParams)
         {
             if (commandValues.Length != 1)
-                return (ReturnInvalidCommandValuesCount(commandValues));
+                return (ReturnInvalidCommandValuesCount(paramList, commandValues));
 
             try
             {
@@ -359,7 +359,7 @@ namespace Zentevo.PoiCmd
         static int SetSinglePoi(ParameterList paramList, string[] commandValues, string[] commandParams)
         {
             if (commandValues.Length != 1)
-                return (ReturnInvalidCommandValuesCount(commandValues));
+                return (ReturnInvalidCommandValuesCount(paramList, commandValues));
 
             try
             {
@@ -436,7 +436,7 @@ namespace Zentevo.PoiCmd
         static int ConvertPoi(ParameterList paramList, string[] commandValues, string[] commandParams)
         {
             if (commandValues.Length != 2)
-                return (ReturnInvalidCommandValuesCount(commandValues));
+                return (ReturnInvalidCommandValuesCount(paramList, commandValues));
 
             try
             {
@@ -459,10 +459,6 @@ namespace Zentevo.PoiCmd
                 // writable.
                 string intFilename = srcpois + ".temp";
 
-                // The old destination is deleted first because the ov2 writer opens with
-                // FileMode.CreateNew and would throw if the file still existed.
-                if (File.Exists(dstpois))
-                    File.Delete(dstpois);
                 // A leftover intermediate file from an earlier run is removed so that the new run
                 // cannot write into stale data.
                 if (File.Exists(intFilename))
@@ -475,7 +471,13 @@ namespace Zentevo.PoiCmd
                 else if (src == "itn")
                     Itinerary.DumpIntermediateFile(srcpois, intFilename);
                 else
-                    return (Return(paramList, ReturnValue.InvalidNumberCommandValues, "/src:" + src));
+                    return (Return(paramList, ReturnValue.InvalidCommandParamValue, "/src:" + src));
+
+                // The old destination is deleted only now that the source has been read, and only
+                // for a known type, because the ov2 and itn writers open with FileMode.CreateNew
+                // and would throw if the file still existed.
+                if (File.Exists(dstpois) && (dst == "ov2" || dst == "kml" || dst == "itn"))
+                    File.Delete(dstpois);
 
                 if (dst == "ov2")
                     Poi.FromIntermediateFile(intFilename, dstpois);
@@ -484,7 +486,7 @@ namespace Zentevo.PoiCmd
                 else if (dst == "itn")
                     Itinerary.FromIntermediateFile(intFilename, dstpois);
                 else
-                    return (Return(paramList, ReturnValue.InvalidNumberCommandValues, "/dst:" + dst));
+                    return (Return(paramList, ReturnValue.InvalidCommandParamValue, "/dst:" + dst));
                 // Reached only when both steps succeed; if an exception is thrown, the
                 // intermediate file stays on disk and is removed at the start of the next run.
                 File.Delete(intFilename);
@@ -506,7 +508,7 @@ namespace Zentevo.PoiCmd
         static int InternalCommand_net(ParameterList paramList, string[] commandValues)
         {
             if (commandValues.Length != 0)
-                return (ReturnInvalidCommandValuesCount(commandValues));
+                return (ReturnInvalidCommandValuesCount(paramList, commandValues));
 
             Console.WriteLine();
             Console.WriteLine("POICMD:            1.1 Beta2");
@@ -571,7 +573,7 @@ namespace Zentevo.PoiCmd
                 {
                     // A leading slash tells an unknown switch apart from an unknown command word;
                     // both give the same exit code.
-                    if (s[0] == '/')
+                    if (s.StartsWith("/"))
                     {
                         Console.WriteLine(string.Format("Unknown parameter: {0}", s));
                         return (Return(paramList, ReturnValue.UnknownParameter));
