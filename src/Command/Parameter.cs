@@ -20,9 +20,9 @@ namespace Zentevo.Tools.Command
 
         public static bool StartsWith(String param, String s, ref String paramValue)
         {
-            bool t = param.StartsWith(s);
-            if (t) paramValue = param.Substring(s.Length);
-            return t;
+            bool ret = param.StartsWith(s);
+            if (ret) paramValue = param.Substring(s.Length);
+            return ret;
         }
 
         /// <summary>

@@ -418,7 +418,7 @@ namespace Zentevo.PoiCmd
         /// Accepts /src:, /dst:, /o and /sym:; /src: and /dst: override the types taken from the
         /// two file extensions.
         /// </summary>
-        static bool c_CommandParamValues(string[] commandParams, ref string src, ref string dst, ref bool o, ref string sym, out string unknown)
+        static bool cx_CommandParamValues(string[] commandParams, ref string src, ref string dst, ref bool o, ref string sym, out string unknown)
         {
             foreach (string s in commandParams)
                 if (!Parameter.StartsWith(s, "/src:", ref src) && !Parameter.StartsWith(s, "/dst:", ref dst) && !Parameter.Is(s, "/o", ref o) && !Parameter.StartsWith(s, "/sym:", ref sym))
@@ -449,7 +449,7 @@ namespace Zentevo.PoiCmd
                 string sym = "Pin";
 
                 string unknown;
-                if (!c_CommandParamValues(commandParams, ref src, ref dst, ref o, ref sym, out unknown))
+                if (!cx_CommandParamValues(commandParams, ref src, ref dst, ref o, ref sym, out unknown))
                     return (Return(paramList, ReturnValue.UnknownParameter, unknown));
 
                 if (!o && File.Exists(dstpois))
