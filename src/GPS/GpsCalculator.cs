@@ -28,7 +28,7 @@ namespace Zentevo.Tools.GPS
 		{
             // Coordinates are kept as integers in hundred-thousandths of a degree, e.g. 485000
             // becomes "4.85" and -12345 becomes "-0.12345".
-            decimal dcoordinate = (decimal)(((decimal)coordinate) / ((decimal)100000));
+            decimal dcoordinate = (decimal)coordinate / 100000;
             return dcoordinate.ToString(s_internalDecimalProvider);
 		}
 
@@ -37,7 +37,7 @@ namespace Zentevo.Tools.GPS
             decimal dcoordinate = System.Convert.ToDecimal(coordinate, s_internalDecimalProvider);
             // The int cast truncates toward zero, so "4.851239" gives 485123 and "-1.000009" gives
             // -100000. Digits past the fifth decimal are lost.
-            return (int)(dcoordinate * ((decimal)100000));
+            return (int)(dcoordinate * 100000);
         }
 	}
 }

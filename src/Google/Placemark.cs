@@ -80,8 +80,8 @@ namespace Zentevo.Tools.Google
             
             Place place = new Place();
             place.name = node_name.InnerText;
-            place.longitude = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, string.Format("{0}", latlng_alt[0]));
-            place.latitude  = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, string.Format("{0}", latlng_alt[1]));
+            place.longitude = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, latlng_alt[0]);
+            place.latitude  = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, latlng_alt[1]);
 
             return place;
         }

@@ -176,9 +176,9 @@ namespace Zentevo.Tools.TTN
             writer.Write((byte)RecordType.Simple);
             // Length is name bytes + 1 terminator + 1 type + 4 length + 4 + 4 coordinates, e.g. a
             // name of 6 chars gives 20, as each char is written as one byte.
-            writer.Write((int)(poi.name.Length + 1 + 1 + 4 + 4 + 4));
-            writer.Write((int)poi.longitude);
-            writer.Write((int)poi.latitude);
+            writer.Write(poi.name.Length + 1 + 1 + 4 + 4 + 4);
+            writer.Write(poi.longitude);
+            writer.Write(poi.latitude);
             // One byte per char, the way _read_RecordType_Simple maps each byte to one char.
             foreach (char c in poi.name)
                 writer.Write((byte)c);
