@@ -74,14 +74,14 @@ namespace Zentevo.Tools.Google
             char[] splitter = {','};
             // KML coordinates are "longitude,latitude,altitude". Exactly three comma-separated
             // parts are required, and altitude is ignored.
-            string[] latlng_alt = node_coordinates.InnerText.Split(splitter);
-            if (latlng_alt.Length != 3)
+            string[] lnglat_alt = node_coordinates.InnerText.Split(splitter);
+            if (lnglat_alt.Length != 3)
                 throw new Exception("Element <coordinates> contains invalid value(s). (expected: longitude,latitude,altitude)");
             
             Place place = new Place();
             place.name = node_name.InnerText;
-            place.longitude = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, latlng_alt[0]);
-            place.latitude  = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, latlng_alt[1]);
+            place.longitude = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, lnglat_alt[0]);
+            place.latitude  = GpsCalculator.ToInt32(GpsCalculator.Format.WGS84, lnglat_alt[1]);
 
             return place;
         }

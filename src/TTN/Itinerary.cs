@@ -209,23 +209,23 @@ namespace Zentevo.Tools.TTN
 
             // All places are buffered first because the flag of each entry depends on whether it
             // is the last one.
-            ArrayList poi = new ArrayList();
+            ArrayList places = new ArrayList();
             while (intermediate.ReadPlace())
-                poi.Add(intermediate.Place);
+                places.Add(intermediate.Place);
 
             // Index 0 is marked Departure, the last index Destination, and all others Enabled. A
             // file with a single place gets only Departure, and an empty intermediate file gives
             // an empty itinerary.
-            for (int i = 0; i < poi.Count; i++)
+            for (int i = 0; i < places.Count; i++)
             {
                 Flag flag;
                 if (i == 0)
                     flag = Flag.Depature;
-                else if (i == poi.Count - 1)
+                else if (i == places.Count - 1)
                     flag = Flag.Destination;
                 else
                     flag = Flag.Enabled;
-                _write_Place(writer, (Place)poi[i], flag);
+                _write_Place(writer, (Place)places[i], flag);
             }
 
             writer.Close();
